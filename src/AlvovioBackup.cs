@@ -1050,7 +1050,12 @@ namespace IBuEngHost
             {
                 Console.Write(" {0}", InputStrArray[i]);
                 IntPtr hGlobal;
-                if (typeof(GenChar) == typeof(char))
+                if (InputStrArray[i] == null)
+                {
+                    // .NET gives IntPtr.Zero for a null string; Mono's StringToCoTaskMem throws.
+                    Hglobals[i] = IntPtr.Zero;
+                }
+                else if (typeof(GenChar) == typeof(char))
                 {
                     hGlobal = Marshal.StringToCoTaskMemUni(InputStrArray[i]);
                     Hglobals[i] = hGlobal;
