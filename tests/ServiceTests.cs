@@ -53,6 +53,18 @@ namespace IBuEngHost.Tests
             return count;
         }
 
+        private uint BackupList(bool includeDeleted, ref int count, out string[] names, out string[] folders, out ulong[] ids, out byte[] deleted, out ulong[] sizes)
+        {
+            names = null;
+            folders = null;
+            long[] createTimes = new long[count];
+            ids = new ulong[count];
+            deleted = new byte[count];
+            long[] modTimes = new long[count];
+            sizes = new ulong[count];
+            return m_service.WBuEngGetBackupList(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, ref names, ref folders, ref createTimes, ref ids, ref deleted, ref modTimes, ref sizes, includeDeleted, ref count);
+        }
+
         private uint Restore(string file, string location, OverwriteStatus overwriteStatus, int uiProcessId)
         {
             string[] files = new string[] { file };
@@ -217,15 +229,11 @@ namespace IBuEngHost.Tests
             Assert.Equal(1, FileCount("set1", false));
             Assert.Equal(2, FileCount("set1", true));
 
-            string[] names = null;
-            string[] folders = null;
-            long[] createTimes = new long[2];
-            ulong[] ids = new ulong[2];
-            byte[] deleted = new byte[2];
-            long[] modTimes = new long[2];
-            ulong[] sizes = new ulong[2];
+            string[] names, folders;
+            ulong[] ids, sizes;
+            byte[] deleted;
             int count = 2;
-            Assert.Equal(0u, m_service.WBuEngGetBackupList(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, ref names, ref folders, ref createTimes, ref ids, ref deleted, ref modTimes, ref sizes, true, ref count));
+            Assert.Equal(0u, BackupList(true, ref count, out names, out folders, out ids, out deleted, out sizes));
             Assert.Equal(new string[] { "a.txt", "b.txt" }, names);
             Assert.Equal(new string[] { m_data, m_data }, folders);
             Assert.Equal(new byte[] { 0, 1 }, deleted);
@@ -237,7 +245,9 @@ namespace IBuEngHost.Tests
             Assert.Equal(1, fileCount);
             Assert.Equal(3ul, bytes);
 
+            long[] createTimes = new long[2];
             uint[] revNums = new uint[2];
+            long[] modTimes = new long[2];
             int revisionCount = 2;
             Assert.NotEqual(0u, m_service.WBuEngGetFileRevisionInfo(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, "b.txt", m_data, ref createTimes, ref revNums, ref modTimes, ref sizes, false, ref revisionCount));
             Assert.Equal(0u, m_service.WBuEngGetFileRevisionInfo(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, "b.txt", m_data, ref createTimes, ref revNums, ref modTimes, ref sizes, true, ref revisionCount));
@@ -250,20 +260,16 @@ namespace IBuEngHost.Tests
             WriteFile("keep.txt", "k");
             WriteFile("purge.txt", "p");
             Assert.Equal(0u, BackUpDataFolder("set1"));
-            string[] names = null;
-            string[] folders = null;
-            long[] createTimes = new long[2];
-            ulong[] ids = new ulong[2];
-            byte[] deleted = new byte[2];
-            long[] modTimes = new long[2];
-            ulong[] sizes = new ulong[2];
+            string[] names, folders;
+            ulong[] ids, sizes;
+            byte[] deleted;
             int count = 2;
-            Assert.Equal(0u, m_service.WBuEngGetBackupList(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, ref names, ref folders, ref createTimes, ref ids, ref deleted, ref modTimes, ref sizes, false, ref count));
+            Assert.Equal(0u, BackupList(false, ref count, out names, out folders, out ids, out deleted, out sizes));
 
             ulong purgeId = ids[Array.IndexOf(names, "purge.txt")];
             Assert.Equal(0u, m_service.WBuEngPurgeBackedUpFiles(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, new ulong[] { purgeId }, 1));
             count = 2;
-            Assert.Equal(0u, m_service.WBuEngGetBackupList(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, ref names, ref folders, ref createTimes, ref ids, ref deleted, ref modTimes, ref sizes, true, ref count));
+            Assert.Equal(0u, BackupList(true, ref count, out names, out folders, out ids, out deleted, out sizes));
             Assert.Equal(new string[] { "keep.txt" }, names);
         }
 
@@ -344,15 +350,11 @@ namespace IBuEngHost.Tests
             Assert.Equal(0u, m_service.WBuEngRuleRemove(m_data + @"\*\*", m_icl));
 
             // Arrays too short for the list.
-            string[] names = null;
-            string[] folders = null;
-            long[] createTimes = new long[1];
-            ulong[] ids = new ulong[1];
-            byte[] deleted = new byte[1];
-            long[] modTimes = new long[1];
-            ulong[] sizes = new ulong[1];
+            string[] names, folders;
+            ulong[] ids, sizes;
+            byte[] deleted;
             int count = 1;
-            Assert.NotEqual(0u, m_service.WBuEngGetBackupList(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, ref names, ref folders, ref createTimes, ref ids, ref deleted, ref modTimes, ref sizes, false, ref count));
+            Assert.NotEqual(0u, BackupList(false, ref count, out names, out folders, out ids, out deleted, out sizes));
             Assert.Equal(2, count);
             Assert.Null(names);
 
