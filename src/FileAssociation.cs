@@ -44,10 +44,6 @@ namespace IBuEngHost.FileAssociation
             {
                 extensionKey.SetValue(string.Empty, progId);
                 extensionKey.SetValue("Content Type", mimeType);
-                if (perceivedType != PerceivedTypes.None)
-                {
-                    extensionKey.SetValue("PerceivedType", perceivedType.ToString());
-                }
             }
             using (RegistryKey progIdKey = Registry.ClassesRoot.CreateSubKey(progId))
             {
