@@ -588,7 +588,11 @@ namespace IBuEngHost
                     {
                         using (var impersonation = new ImpersonationHelper(uiProcessId))
                         {
-                            if (!IsOperationCancelled())
+                            if (!impersonation.Impersonating)
+                            {
+                                returnValue = 1;
+                            }
+                            else if (!IsOperationCancelled())
                             {
                                 Logger.WriteToLog("STARTING - RunBackup", Logger.OLBULogLevel.INFO);
 
@@ -1119,6 +1123,16 @@ namespace IBuEngHost
                             if (OpenProcessToken(m_idpProcess, TokenAccessLevels.AllAccess, ref m_ourUserToken))
                             {
                                 Logger.WriteToLog("COMPLETED - OpenProcessToken", Logger.OLBULogLevel.TRACE);
+
+                                // only a process of the user who called the service is acted as
+                                using (WindowsIdentity processUser = new WindowsIdentity(m_ourUserToken))
+                                {
+                                    if (processUser.Name != Thread.CurrentPrincipal.Identity.Name)
+                                    {
+                                        Logger.WriteToLog("Error - process {0} does not belong to the caller", uiProcessId, Logger.OLBULogLevel.INFO);
+                                        return;
+                                    }
+                                }
 
                                 Logger.WriteToLog("STARTING - WindowsIdentity.Impersonate: {0}", m_ourUserToken, Logger.OLBULogLevel.INFO);
                                 Logger.FlushPendingWrites();

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -16,6 +17,7 @@ namespace IBuEngHost.Tests
         private const string kMachine = "machine1";
         private readonly AlvovioBackup m_service = new AlvovioBackup();
         private readonly int m_ownProcessId = Process.GetCurrentProcess().Id;
+        private WindowsIdentity m_caller = WindowsIdentity.GetCurrent();
         private readonly string m_icl;
         private readonly string m_store;
         private readonly string m_data;
@@ -34,8 +36,15 @@ namespace IBuEngHost.Tests
             return path;
         }
 
+        // WCF makes the caller's identity the principal of the thread that runs the call.
+        private void CallAsCaller()
+        {
+            Thread.CurrentPrincipal = new WindowsPrincipal(m_caller);
+        }
+
         private uint Backup(string backupSetName, int uiProcessId)
         {
+            CallAsCaller();
             return m_service.WRunBackup(true, true, kMachine, "passkey", "localhost", 443, backupSetName, m_icl, m_store, m_root, m_root, uiProcessId);
         }
 
@@ -43,7 +52,7 @@ namespace IBuEngHost.Tests
         {
             m_service.WBuEngDeleteAllRules(m_icl);
             m_service.WRuleAdd(1, m_data + @"\*\*", m_icl);
-            return Backup(backupSetName, 0);
+            return Backup(backupSetName, m_ownProcessId);
         }
 
         private int FileCount(string backupSetName, bool includeDeleted)
@@ -69,6 +78,7 @@ namespace IBuEngHost.Tests
         {
             string[] files = new string[] { file };
             int size = 1;
+            CallAsCaller();
             return m_service.WRunRestore(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, ref files, ref size, string.Empty, location, false, overwriteStatus, uiProcessId);
         }
 
@@ -95,6 +105,10 @@ namespace IBuEngHost.Tests
             long offset = LogLength();
             try
             {
+                // A process that cannot be opened leaves the backup undone.
+                Process ended = Process.Start("true");
+                ended.WaitForExit();
+                Assert.Equal(1u, Backup("set1", ended.Id));
                 Assert.Equal(0u, Backup("set1", m_ownProcessId));
             }
             finally
@@ -148,6 +162,10 @@ namespace IBuEngHost.Tests
                 {
                     Thread.Sleep(100);
                 }
+                // Another user's process is not the caller's to act as.
+                Assert.Equal(1u, Restore(file, location, OverwriteStatus.DoNotOverwrite, user.Id));
+                Assert.False(File.Exists(Path.Combine(location, "report.txt")));
+                m_caller = new WindowsIdentity((IntPtr)65534);
                 Assert.Equal(0u, Restore(file, location, OverwriteStatus.DoNotOverwrite, user.Id));
                 user.Kill();
             }
@@ -179,6 +197,7 @@ namespace IBuEngHost.Tests
             ulong[] ids = new ulong[1];
             long[] versions = new long[] { revNums[0] };
             string location = NewFolder("restored");
+            CallAsCaller();
             Assert.Equal(0u, m_service.WBuEngRestoreEarlierRevision(true, kMachine, "passkey", "localhost", 443, "set1", m_store, m_root, m_root, ref names, ref folders, ref backupTimes, ref ids, ref versions, 1, location, false, OverwriteStatus.DoNotOverwrite, m_ownProcessId));
             Assert.Equal("first", File.ReadAllText(Path.Combine(location, "notes.txt")));
         }
@@ -192,6 +211,7 @@ namespace IBuEngHost.Tests
             File.WriteAllText(Path.Combine(sub, "three.txt"), "333");
             ulong files = 0;
             ulong bytes = 0;
+            CallAsCaller();
 
             Assert.Equal(0u, m_service.WRuleAdd(0, one, m_icl));
             string[] folderRules = new string[] { sub, m_data + @"\*\*" };
@@ -299,7 +319,7 @@ namespace IBuEngHost.Tests
             }
             m_service.WRuleAdd(1, m_data, m_icl);
             uint cancelled = 0;
-            Thread backup = new Thread(() => cancelled = Backup("set1", 0));
+            Thread backup = new Thread(() => cancelled = Backup("set1", m_ownProcessId));
             backup.Start();
             string storedData = Path.Combine(m_store, kMachine, "set1", "data");
             while (!Directory.Exists(storedData) || Directory.GetFiles(storedData).Length == 0)
@@ -314,7 +334,7 @@ namespace IBuEngHost.Tests
             m_service.WBuEngGetErrorString(cancelled, text, 256, ref amt);
             Assert.Equal("The operation was cancelled.", text.ToString());
             Assert.InRange(FileCount("set1", false), 1, 1999);
-            Assert.Equal(0u, Backup("set1", 0));
+            Assert.Equal(0u, Backup("set1", m_ownProcessId));
             Assert.Equal(2000, FileCount("set1", false));
         }
 
