@@ -65,7 +65,7 @@ internal static class Program
 							}
 							Logger.WriteToLog("*** App Start ***\nVersion: {0}, WindowsOS: {1}, .NET: {2}", versionString, windowsVersion, version, Logger.OLBULogLevel.INFO);
 							Logger.LogException += OnLogException;
-							InitServiceDelegate iDP = new InitServiceDelegate(intializeService);
+							InitServiceDelegate iDP = new InitServiceDelegate(initializeService);
 							MonitorParent();
 							iDP();
 							Application.Idle += new EventHandler(OnIdle);
@@ -387,24 +387,24 @@ internal static class Program
 		private static void parentProcess_Exited(Object sender, EventArgs e)
 		{
 			Logger.WriteToLog("Backup application has stopped. Exiting...");
-			// Exit code 1 means the parent app closed; intializeService uses 2 for a startup
+			// Exit code 1 means the parent app closed; initializeService uses 2 for a startup
 			// failure.
 			Environment.Exit(1);	// remove this process.
 		}
 
-		static void intializeService()
+		static void initializeService()
 		{
 			try
 			{
 				// Create the service host for this new connection
-				NetNamedPipeBinding namedPilpeBind = new NetNamedPipeBinding();
+				NetNamedPipeBinding namedPipeBind = new NetNamedPipeBinding();
 
 				// 67108864 bytes is 64 MB. Buffer size and received message size are kept equal
 				// here.
-				namedPilpeBind.MaxBufferPoolSize = 67108864;
-				namedPilpeBind.MaxBufferSize = 67108864;
-				namedPilpeBind.MaxReceivedMessageSize = 67108864;
-				namedPilpeBind.OpenTimeout = new TimeSpan(0, 60, 0);
+				namedPipeBind.MaxBufferPoolSize = 67108864;
+				namedPipeBind.MaxBufferSize = 67108864;
+				namedPipeBind.MaxReceivedMessageSize = 67108864;
+				namedPipeBind.OpenTimeout = new TimeSpan(0, 60, 0);
 
 				string timeoutMins = OLBUDebugProperties.GetOLBUProperty("NamedPipeSendReceiveTimeoutInMinutes");
 				// A configured minute count replaces the 6 hour default. A value that fails to
@@ -428,8 +428,8 @@ internal static class Program
 					}
 				}
 
-				namedPilpeBind.SendTimeout = actualTimeout;
-				namedPilpeBind.ReceiveTimeout = actualTimeout;
+				namedPipeBind.SendTimeout = actualTimeout;
+				namedPipeBind.ReceiveTimeout = actualTimeout;
 				XmlDictionaryReaderQuotas xmlDictReadQuotas = new XmlDictionaryReaderQuotas();
 				xmlDictReadQuotas.MaxStringContentLength = 67108864;
 				xmlDictReadQuotas.MaxArrayLength = 1048576;
@@ -439,9 +439,9 @@ internal static class Program
 
 				// ReaderQuotas is set through reflection instead of the property setter; the value
 				// assigned is the same quota object built above.
-				namedPilpeBind.GetType().GetProperty("ReaderQuotas").SetValue(namedPilpeBind, xmlDictReadQuotas, null);
+				namedPipeBind.GetType().GetProperty("ReaderQuotas").SetValue(namedPipeBind, xmlDictReadQuotas, null);
 				ServiceHost serviceHost = new ServiceHost(typeof(AlvovioBackup), new Uri[0]);
-				serviceHost.AddServiceEndpoint(typeof(IBuEngWCFInterface), namedPilpeBind, @"net.pipe://localhost/PipeIDP");
+				serviceHost.AddServiceEndpoint(typeof(IBuEngWCFInterface), namedPipeBind, @"net.pipe://localhost/PipeIDP");
 
 				try
 				{
