@@ -65,9 +65,8 @@ internal static class Program
 							}
 							Logger.WriteToLog("*** App Start ***\nVersion: {0}, WindowsOS: {1}, .NET: {2}", versionString, windowsVersion, version, Logger.OLBULogLevel.INFO);
 							Logger.LogException += OnLogException;
-							InitServiceDelegate iDP = new InitServiceDelegate(initializeService);
 							MonitorParent();
-							iDP();
+							initializeService();
 							Application.Idle += new EventHandler(OnIdle);
 							s_initializedTimer = new System.Timers.Timer();
 							s_initializedTimer.AutoReset = false;
@@ -482,7 +481,5 @@ internal static class Program
 		private static Object s_lock = new Object();
 		private static System.Timers.Timer s_initializedTimer = null;
 		private static bool s_parentMonitored = false;
-
-		public delegate void InitServiceDelegate();
 	}
 }
