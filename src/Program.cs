@@ -436,9 +436,7 @@ internal static class Program
 				xmlDictReadQuotas.MaxDepth = 128 * 2; // default = 32 but doubling this.
 				xmlDictReadQuotas.MaxNameTableCharCount = 1048576;
 
-				// ReaderQuotas is set through reflection instead of the property setter; the value
-				// assigned is the same quota object built above.
-				namedPipeBind.GetType().GetProperty("ReaderQuotas").SetValue(namedPipeBind, xmlDictReadQuotas, null);
+				namedPipeBind.ReaderQuotas = xmlDictReadQuotas;
 				ServiceHost serviceHost = new ServiceHost(typeof(AlvovioBackup), new Uri[0]);
 				serviceHost.AddServiceEndpoint(typeof(IBuEngWCFInterface), namedPipeBind, @"net.pipe://localhost/PipeIDP");
 
