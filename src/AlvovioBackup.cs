@@ -488,7 +488,7 @@ namespace IBuEngHost
                     Logger.WriteToLog("RunBackup threw exception: ", ex);
                 }
 
-                // back up remote given the retroIcl
+                // back up remote given the retry rules
                 if (retryRuleCount > 0)
                 {
                     Logger.WriteToLog("Switching user context to back up remote files, for {0} files", retryRuleCount, Logger.OLBULogLevel.INFO);
@@ -727,13 +727,13 @@ namespace IBuEngHost
         public uint WRuleAdd(int type, string rulePath, string iclFileName) //type 0 - file 1 - folder rules.
         {
             uint returnValue = 1;
-            int[] argPostBackupTypes = new int[1];
-            argPostBackupTypes[0] = type;
+            int[] argTypes = new int[1];
+            argTypes[0] = type;
             string[] argPaths = new string[1];
             argPaths[0] = rulePath;
             try
             {
-                returnValue = RuleAdd(argPostBackupTypes, argPaths, iclFileName, 1);
+                returnValue = RuleAdd(argTypes, argPaths, iclFileName, 1);
             }
             catch (Exception ex)
             {
@@ -815,17 +815,17 @@ namespace IBuEngHost
 
         public uint WBuEngGetBackupList(bool enableSsl, string machineID, string passkey, string redirectorIP, int redirectorPort, string backupSetName, string path, string workFolder, string tempFolder, ref string[] OutputFileNameArray, ref string[] OutputFilePathArray, ref long[] createTimes, ref ulong[] fileIds, ref byte[] fileIsDeletedFlags, ref long[] fileModTimes, ref ulong[] sizesInBytes, bool includeDeleted, ref int backupCount)
         {
-            IntPtr utemp1 = IntPtr.Zero;
-            IntPtr utemp2 = IntPtr.Zero;
+            IntPtr fileNamesPtr = IntPtr.Zero;
+            IntPtr filePathsPtr = IntPtr.Zero;
             uint returnValue = 1;
             ResetCancelState();
             try
             {
-                returnValue = BuEngGetBackupList(enableSsl, machineID, passkey, redirectorIP, redirectorPort, backupSetName, path, workFolder, tempFolder, ref utemp1, ref utemp2, createTimes, fileIds, fileIsDeletedFlags, fileModTimes, sizesInBytes, includeDeleted, ref backupCount, cancelFunc);
+                returnValue = BuEngGetBackupList(enableSsl, machineID, passkey, redirectorIP, redirectorPort, backupSetName, path, workFolder, tempFolder, ref fileNamesPtr, ref filePathsPtr, createTimes, fileIds, fileIsDeletedFlags, fileModTimes, sizesInBytes, includeDeleted, ref backupCount, cancelFunc);
                 if (returnValue == 0 && !IsOperationCancelled())
                 {
-                    OutputFileNameArray = IntPtrToStringArray<char>(backupCount, utemp1);
-                    OutputFilePathArray = IntPtrToStringArray<char>(backupCount, utemp2);
+                    OutputFileNameArray = IntPtrToStringArray<char>(backupCount, fileNamesPtr);
+                    OutputFilePathArray = IntPtrToStringArray<char>(backupCount, filePathsPtr);
                 }
             }
             catch (Exception ex)
@@ -887,18 +887,18 @@ namespace IBuEngHost
 
         public uint WBuEngGetListOfBackupSets(bool enableSsl, string machineID, string passkey, string redirectorIP, int redirectorPort, string path, string workFolder, string tempFolder, ref string[] backupSetNames, ref int backupSetCount)
         {
-            Int32 ByteArrayLength = 1;
+            Int32 backupSetNameCount = 1;
             uint returnValue = 1;
             ResetCancelState();
-            IntPtr tempRootPtr = StringArrayToIntPtr<char>(new String[ByteArrayLength]);
+            IntPtr tempRootPtr = StringArrayToIntPtr<char>(new String[backupSetNameCount]);
             try
             {
-                returnValue = BuEngGetListOfBackupSets(enableSsl, machineID, passkey, redirectorIP, redirectorPort, path, workFolder, tempFolder, ref tempRootPtr, ref ByteArrayLength); 
+                returnValue = BuEngGetListOfBackupSets(enableSsl, machineID, passkey, redirectorIP, redirectorPort, path, workFolder, tempFolder, ref tempRootPtr, ref backupSetNameCount); 
 
-                if (ByteArrayLength > 0 && returnValue == 0 && tempRootPtr != IntPtr.Zero)
+                if (backupSetNameCount > 0 && returnValue == 0 && tempRootPtr != IntPtr.Zero)
                 {
-                    string[] OutputBackupsetNameArray = new String[ByteArrayLength];
-                    string[] sbackupSetNames = IntPtrToStringArray<char>(ByteArrayLength, tempRootPtr);
+                    string[] OutputBackupsetNameArray = new String[backupSetNameCount];
+                    string[] sbackupSetNames = IntPtrToStringArray<char>(backupSetNameCount, tempRootPtr);
                     Int32 j = 0;
                     foreach (string item in sbackupSetNames)
                     {
